@@ -4,7 +4,7 @@ using System.Management.Automation;
 
 namespace PSSymbolStore.Commands
 {
-    [Cmdlet(VerbsSecurity.Lock, "Transaction", SupportsShouldProcess = true)]
+    [Cmdlet(VerbsCommon.Lock, "Transaction", SupportsShouldProcess = true)]
     public class LockTransactionCommand : TransactionCommandBase
     {
         protected override bool CreateSymbolStore

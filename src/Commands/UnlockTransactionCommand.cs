@@ -3,7 +3,7 @@ using System.Management.Automation;
 
 namespace PSSymbolStore.Commands
 {
-    [Cmdlet(VerbsSecurity.Unlock, "Transaction", SupportsShouldProcess = true)]
+    [Cmdlet(VerbsCommon.Unlock, "Transaction", SupportsShouldProcess = true)]
     public class UnlockTransactionCommand : TransactionCommandBase
     {
         protected override bool CreateSymbolStore

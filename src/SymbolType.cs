@@ -1,0 +1,12 @@
+namespace PSSymbolStore
+{
+    /// <summary>
+    /// Matches the "bin", "pri" or "pub" value found in refs files.
+    /// </summary>
+    public enum SymbolType
+    {
+        Binary,
+        PrivateSymbols,
+        PublicSymbols
+    }
+}
