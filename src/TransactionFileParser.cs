@@ -101,13 +101,6 @@ namespace PSSymbolStore
                     evtArgs.Line = line;
                     preParseDelegate(evtArgs);
 
-                    // Cancel is checked before parsing, so the line that sets Cancel is still
-                    // parsed; it is the reading that stops.
-                    if (evtArgs.Cancel)
-                    {
-                        break;
-                    }
-
                     // parse the fields, if directed
                     if (evtArgs.ShouldParse)
                     {
@@ -119,6 +112,13 @@ namespace PSSymbolStore
                         {
                             entries.Add(entry);
                         }
+                    }
+
+                    // Cancel is checked after parsing, so the line that sets Cancel is still
+                    // parsed; it is the reading that stops.
+                    if (evtArgs.Cancel)
+                    {
+                        break;
                     }
 
                     // read the next line
@@ -211,10 +211,10 @@ namespace PSSymbolStore
         /// <returns></returns>
         private TransactionFileEntry CreateEntry(List<string> entryFields)
         {
-            // Needs more than six fields, yet a line of exactly seven still reaches COMMENT at
-            // index 6 and is accepted.
+            // Needs the comment column at index 6, so a line of fewer than seven fields is
+            // passed over.
             if (entryFields == null
-                || entryFields.Count < TransactionFileEntry.COMMENT)
+                || entryFields.Count <= TransactionFileEntry.COMMENT)
             {
                 return null;
             }

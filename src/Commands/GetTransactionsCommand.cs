@@ -10,8 +10,7 @@ namespace PSSymbolStore.Commands
     {
         private TransactionFileParser _parser = null;
 
-        [Parameter(Position = 2,
-                Mandatory = false,
+        [Parameter(Mandatory = false,
                 ParameterSetName = "AllTransactions",
                 ValueFromPipeline = false,
                 ValueFromPipelineByPropertyName = false,
@@ -19,8 +18,7 @@ namespace PSSymbolStore.Commands
                 HelpMessage = "Retrieve all transactions")]
         public SwitchParameter All { get; set; }
 
-        [Parameter(Position = 3,
-                Mandatory = false,
+        [Parameter(Mandatory = false,
                 HelpMessage = "Include more details that make up each transaction, such as the list of files making up the transaction")]
         public SwitchParameter IncludeDetails { get; set; }
 
@@ -147,6 +145,11 @@ namespace PSSymbolStore.Commands
 
                 tran.Locked = System.IO.File.Exists(SymbolStoreObject.GetTransactionLockedFile(entry.TransactionId));
 
+                if (this.IncludeDetails)
+                {
+                    tran.Files = this.ReadTransactionFiles(entry.TransactionId);
+                }
+
                 retVal = tran;
             }
             else if (String.Equals(entry.TransactionType, "del", StringComparison.InvariantCultureIgnoreCase) == true)
@@ -162,6 +165,34 @@ namespace PSSymbolStore.Commands
             }
 
             return retVal;
+        }
+
+        /// <summary>
+        /// Reads the files of a transaction from its transaction file, store directory first and
+        /// original path second.
+        /// </summary>
+        private List<TransactionFile> ReadTransactionFiles(string transactionId)
+        {
+            List<TransactionFile> files = new List<TransactionFile>();
+            string transactionFile = SymbolStoreObject.GetTransactionFile(transactionId);
+
+            if (System.IO.File.Exists(transactionFile))
+            {
+                foreach (string line in System.IO.File.ReadAllLines(transactionFile))
+                {
+                    List<string> fields = Helpers.ParseCSVLine(line);
+                    if (fields.Count == 2)
+                    {
+                        files.Add(new TransactionFile()
+                        {
+                            SymbolStoreLocation = fields[0].Trim(new char[] { '"' }),
+                            OriginalLocation = fields[1].Trim(new char[] { '"' })
+                        });
+                    }
+                }
+            }
+
+            return files;
         }
     }
 }
