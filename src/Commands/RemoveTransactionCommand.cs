@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Management.Automation;
+using System.Text;
 
 namespace PSSymbolStore.Commands
 {
@@ -41,7 +42,19 @@ namespace PSSymbolStore.Commands
 
             // check for the file
             string transactionFile = SymbolStoreObject.GetTransactionFile(id);
+            if (File.Exists(transactionFile) == false)
+            {
+                this.WriteError(new ErrorRecord(new SymbolStoreException("Transaction " + id + " not found"),
+                    "Transaction " + id + " not found",
+                    ErrorCategory.InvalidData,
+                    id));
+                return;
+            }
 
+            if (this.ShouldProcess(id, "Remove Transaction") == false)
+            {
+                return;
+            }
 
             // add the delete transaction for the file
             DeleteTransaction delTrans = new DeleteTransaction();
@@ -54,17 +67,6 @@ namespace PSSymbolStore.Commands
             // If the commit fails, nothing on disk is changed and no error is written here.
             if (added == true)
             {
-                // A missing transaction file is reported only after the delete record has been
-                // committed.
-                if (File.Exists(transactionFile) == false)
-                {
-                    this.WriteError(new ErrorRecord(new SymbolStoreException("Transaction " + id + " not found"),
-                        "Transaction " + id + " not found",
-                        ErrorCategory.InvalidData,
-                        id));
-                    return;
-                }
-
                 using (StreamReader txReader = File.OpenText(transactionFile))
                 {
                     string line = txReader.ReadLine();
@@ -256,6 +258,7 @@ namespace PSSymbolStore.Commands
         {
             bool transactionFound = false;
             List<string> newLines = new List<string>();
+            Encoding encoding;
             using (StreamReader txReader = File.OpenText(SymbolStoreObject.ServerFile))
             {
                 string line = txReader.ReadLine();
@@ -276,11 +279,14 @@ namespace PSSymbolStore.Commands
                     }
                     line = txReader.ReadLine();
                 }
+
+                // the reader has taken the encoding from the BOM, if there is one
+                encoding = txReader.CurrentEncoding;
             }
 
             if (transactionFound == true)
             {
-                File.WriteAllLines(SymbolStoreObject.ServerFile, newLines.ToArray());
+                File.WriteAllLines(SymbolStoreObject.ServerFile, newLines.ToArray(), encoding);
             }
         }
     }
