@@ -43,9 +43,7 @@ namespace CabLib
 
                 foreach (string[] entry in fileList)
                 {
-                    string storedPath = Path.Combine(folder, entry[1]);
-                    Directory.CreateDirectory(Path.GetDirectoryName(storedPath));
-                    File.Copy(entry[0], storedPath);
+                    File.Copy(entry[0], Path.Combine(folder, entry[1]));
                     startInfo.ArgumentList.Add(entry[1]);
                 }
 
