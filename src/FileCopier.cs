@@ -103,25 +103,33 @@ namespace PSSymbolStore
                         cmdlet.WriteDebug("Compressing " + source + " to " + compressedFile);
                     }
 
-                    // compress the file
-                    CabLib.Compress cabFile = new Compress();
-                    cabFile.SetEncryptionKey("");
-                    ArrayList fileList = new ArrayList();
-                    fileList.Add(new string[] { source, Path.GetFileName(source) });
-                    // MaxValue keeps every input inside a single cabinet file.
-                    cabFile.CompressFileList(fileList, compressedFile, Int32.MaxValue);
-                    if (cmdlet != null)
+                    try
                     {
-                        cmdlet.WriteDebug("Successfully compressed " + source);
-                    }
+                        // compress the file
+                        CabLib.Compress cabFile = new Compress();
+                        cabFile.SetEncryptionKey("");
+                        ArrayList fileList = new ArrayList();
+                        fileList.Add(new string[] { source, Path.GetFileName(source) });
+                        // MaxValue keeps every input inside a single cabinet file.
+                        cabFile.CompressFileList(fileList, compressedFile, Int32.MaxValue);
+                        if (cmdlet != null)
+                        {
+                            cmdlet.WriteDebug("Successfully compressed " + source);
+                        }
 
-                    // copy the compressed file to it's destination
-                    if (cmdlet != null)
-                    {
-                        cmdlet.WriteDebug("Moving " + compressedFile + " to " + destination);
+                        // copy the compressed file to it's destination
+                        if (cmdlet != null)
+                        {
+                            cmdlet.WriteDebug("Moving " + compressedFile + " to " + destination);
+                        }
+                        File.Move(compressedFile, destination);
+                        return true;
                     }
-                    File.Move(compressedFile, destination);
-                    return true;
+                    finally
+                    {
+                        // nothing is left here once the move is done; after a failure the temporary file goes
+                        File.Delete(compressedFile);
+                    }
                 }
                 return false;
             }

@@ -83,7 +83,7 @@ namespace PSSymbolStore
         private static string GetIdentifierFromModule(DbgHelp.IMAGEHLP_MODULE64 module, bool isPdb)
         {
             if (isPdb)
-                return String.Format("{0}{1}", module.PdbSig70.ToString("N"), module.PdbAge);
+                return String.Format("{0}{1:X}", module.PdbSig70.ToString("N"), module.PdbAge);
             else
                 return String.Format("{0:X}{1:X}", module.TimeDateStamp, module.ImageSize);
         }

@@ -144,7 +144,7 @@ namespace PSSymbolStore
             }
 
             // look for the BOM, default to Encoding.Unicode if not found
-            using (FileStream fStream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite))
+            using (FileStream fStream = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
                 // Files of three bytes or fewer skip BOM detection entirely.
                 if (fStream.Length > 3)

@@ -23,17 +23,27 @@ namespace PSSymbolStore.Tests
         {
             string imageId;
             string pdbId;
+            byte[] guid;
             using (PEReader reader = new PEReader(File.OpenRead(Data("hello.exe"))))
             {
                 imageId = String.Format("{0:X}{1:X}", reader.PEHeaders.CoffHeader.TimeDateStamp, reader.PEHeaders.PEHeader.SizeOfImage);
                 CodeViewDebugDirectoryData codeView = reader.ReadCodeViewDebugDirectoryData(reader.ReadDebugDirectory().Single(entry => entry.Type == DebugDirectoryEntryType.CodeView));
-                pdbId = codeView.Guid.ToString("N").ToUpperInvariant() + codeView.Age;
+                pdbId = codeView.Guid.ToString("N").ToUpperInvariant() + codeView.Age.ToString("X");
+                guid = codeView.Guid.ToByteArray();
             }
 
             using (ModuleSession session = new ModuleSession())
             {
                 Assert.Equal("UniqueIdentifier: " + imageId + "; Public: True; IsPdb: False", Describe(session, Data("hello.exe")));
                 Assert.Equal("UniqueIdentifier: " + pdbId + "; Public: False; IsPdb: True", Describe(session, Data("hello.pdb")));
+
+                // the age, which the PDB info stream holds just before the GUID, is written in hex
+                byte[] pdb = File.ReadAllBytes(Data("hello.pdb"));
+                int guidAt = pdb.AsSpan().IndexOf(guid);
+                BitConverter.TryWriteBytes(pdb.AsSpan(guidAt - 4), 26);
+                string rebuilt = Path.Combine(session.Store, "rebuilt.pdb");
+                File.WriteAllBytes(rebuilt, pdb);
+                Assert.Equal("UniqueIdentifier: " + pdbId.Substring(0, 32) + "1A; Public: False; IsPdb: True", Describe(session, rebuilt));
             }
         }
 

@@ -19,6 +19,8 @@ namespace PSSymbolStore.Tests
             using (ModuleSession session = new ModuleSession())
             {
                 File.WriteAllText(session.Admin("server.txt"), Lines, new UTF8Encoding(true));
+                // reading asks for no write access
+                File.SetAttributes(session.Admin("server.txt"), FileAttributes.ReadOnly);
                 File.WriteAllText(session.Admin("0000000002"), "\"b.pdb/DEF1\",\"/build/b.pdb\"\r\n\"c.pdb/ABC1\",\"/build/c.pdb\"\r\n");
                 session.Run("Lock-Transaction $store 0000000001");
 
