@@ -48,15 +48,15 @@ namespace PSSymbolStore
 
             try
             {
-                UInt64 moBase = DbgHelp.SymLoadModule64(pHandle, IntPtr.Zero, filename, null, baseAddress, dllSize);
+                UInt64 moduleBase = DbgHelp.SymLoadModule64(pHandle, IntPtr.Zero, filename, null, baseAddress, dllSize);
                 
-                if (moBase == 0)
+                if (moduleBase == 0)
                     throw new Exception("Error loading symbol module");
 
                 DbgHelp.IMAGEHLP_MODULE64 module = new DbgHelp.IMAGEHLP_MODULE64();
                 module.SizeOfStruct = (uint)Marshal.SizeOf(typeof(DbgHelp.IMAGEHLP_MODULE64));
                 
-                bool symGetModuleInfoSuccessful = DbgHelp.SymGetModuleInfo64(pHandle, moBase, ref module);
+                bool symGetModuleInfoSuccessful = DbgHelp.SymGetModuleInfo64(pHandle, moduleBase, ref module);
                 
                 if (symGetModuleInfoSuccessful == false)
                     throw new Exception("Error getting module info");
@@ -67,7 +67,7 @@ namespace PSSymbolStore
                     Public = !module.LineNumbers && !module.TypeInfo 
                 }; 
 
-                bool symUnloadModuleSuccessful = DbgHelp.SymUnloadModule64(pHandle, moBase);
+                bool symUnloadModuleSuccessful = DbgHelp.SymUnloadModule64(pHandle, moduleBase);
                 
                 if (symUnloadModuleSuccessful == false)
                     throw new Exception("Error unloading module");
