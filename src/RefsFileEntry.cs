@@ -34,15 +34,15 @@ namespace PSSymbolStore
             this.FilePath = this.GetField(fields, RefsFileEntry.FILE_PATH_FIELD);
 
             // An unknown symbol type leaves the enum at its default value.
-            if (string.Equals(this.GetField(fields, RefsFileEntry.SYMBOL_TYPE), "bin", StringComparison.InvariantCultureIgnoreCase))
+            if (string.Equals(this.GetField(fields, RefsFileEntry.SYMBOL_TYPE_FIELD), "bin", StringComparison.InvariantCultureIgnoreCase))
             {
                 this.SymbolType = SymbolType.Binary;
             }
-            else if (string.Equals(this.GetField(fields, RefsFileEntry.SYMBOL_TYPE), "pri", StringComparison.InvariantCultureIgnoreCase))
+            else if (string.Equals(this.GetField(fields, RefsFileEntry.SYMBOL_TYPE_FIELD), "pri", StringComparison.InvariantCultureIgnoreCase))
             {
                 this.SymbolType = SymbolType.PrivateSymbols;
             }
-            else if (string.Equals(this.GetField(fields, RefsFileEntry.SYMBOL_TYPE), "pub", StringComparison.InvariantCultureIgnoreCase))
+            else if (string.Equals(this.GetField(fields, RefsFileEntry.SYMBOL_TYPE_FIELD), "pub", StringComparison.InvariantCultureIgnoreCase))
             {
                 this.SymbolType = SymbolType.PublicSymbols;
             }
@@ -53,7 +53,7 @@ namespace PSSymbolStore
         internal static int TRANSACTION_ID_FIELD = 0;
         internal static int FILE_OR_POINTER_FIELD = 1;
         internal static int FILE_PATH_FIELD = 2;
-        internal static int SYMBOL_TYPE = 3;
+        internal static int SYMBOL_TYPE_FIELD = 3;
         internal static int IS_COMPRESSED_FIELD = 5;
 
         public string TransactionId { get; set; }
