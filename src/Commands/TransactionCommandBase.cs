@@ -54,7 +54,7 @@ namespace PSSymbolStore.Commands
 
                     // Progress is reported before the count is bumped, so with 4 ids it shows 0,
                     // 25, 50, 75; EndProcessing supplies the final 100.
-                    this._progressRecord.PercentComplete = (int)(((double)processed / (double)total) * 100);
+                    this._progressRecord.PercentComplete = (int)(((double)processed / total) * 100);
                     this.WriteProgress(this._progressRecord);
 
                     processed++;
