@@ -21,11 +21,11 @@ namespace PSSymbolStore
 
         // these fields are to be used when the index is found for each entry
 
-        static public int TRAN_ID = 0;
         /// <summary>
         /// Column positions in a server file line. Fields seven and eight are optional and stay
         /// null when absent.
         /// </summary>
+        static public int TRAN_ID = 0;
         static public int TRAN_TYPE = 1;
         static public int TRAN_DATE = 2;
         static public int TRAN_TIME = 3;
